@@ -1,0 +1,826 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Linq;
+using System.Reflection;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace Core
+{
+    /// <summary>
+    /// Drives the run. It finds the folders below the executable, collects their files, drops
+    /// earlier output folders, and parses and writes each remaining file.
+    /// </summary>
+    internal class Program
+    {
+        internal ProgramData Data;
+
+        internal static string[] ArgumentArray;
+
+        /// <summary>
+        /// Each file is read, parsed and written in that order; the later steps depend on Text and
+        /// FormArray set by the earlier ones.
+        /// </summary>
+        internal void ControlProgramDefault
+        (
+            string[] fileArray
+        )
+        {
+            foreach (string fileValue in fileArray)
+            {
+                string current = fileValue as string;
+
+                ProgramControl control;
+
+                control = default;
+
+                control.Current = current;
+
+                control =
+                    FunctionProgramOneFirst(control);
+                control =
+                    FunctionProgramTwoSecond(control);
+                control =
+                    FunctionProgramThreeThird(control);
+            }
+        }
+
+        /// <summary>
+        /// Reads the whole file and decodes it with Encoding.Default, the system ANSI code page on
+        /// .NET Framework. Files over 2 GB cannot fit one byte array.
+        /// </summary>
+        internal static ProgramControl FunctionProgramOneFirst
+        (
+            ProgramControl control
+        )
+        {
+            using (FileStream stream = File.OpenRead(control.Current))
+            {
+                long totalLength = stream.Length;
+
+                byte[] totalArray = new byte[totalLength];
+                stream.Read(totalArray, 0, totalArray.Length);
+
+                string text = Encoding.Default.GetString(totalArray);
+                control.Text = text;
+
+                stream.Close();
+                stream.Dispose();
+            }
+            return control;
+        }
+
+        /// <summary>
+        /// Calls the parser at every index. The parser moves i past each section it finds, so the
+        /// scan continues after that section.
+        /// </summary>
+        internal static ProgramControl FunctionProgramTwoSecond
+        (
+            ProgramControl control
+        )
+        {
+            List<Form> formList = new List<Form>();
+
+            for (int i = 0; i != control.Text.Length; ++i)
+            {
+                Form form = Form.Runtime_MakeFormDefault(ref i, control.Text);
+                if (form != null)
+                {
+                    formList.Add(form);
+                }
+
+                continue;
+            }
+
+            Form[] formArray = formList.ToArray();
+
+            control.FormArray = formArray;
+
+            return control;
+        }
+
+        /// <summary>
+        /// Writes nothing for a file without sections, so no empty output folder is created.
+        /// </summary>
+        internal static ProgramControl FunctionProgramThreeThird
+        (
+            ProgramControl control
+        )
+        {
+            if (control.FormArray.Length == 0)
+            {
+                return control;
+            }
+
+            string currentExecutable = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+
+            // Each file that has sections gets its own random folder next to the executable.
+            // GetRandomFileName returns a name such as "abcdefgh.ijk". ChangeExtension then
+            // replaces ".ijk", so the text file becomes "abcdefgh.txt" and the binary file
+            // "abcdefgh.esc1024f8".
+            string directory = Path.GetRandomFileName();
+            string prefix = "Meta";
+            string outputDirectory = Path.Combine(currentExecutable, directory);
+            string outputFilenameOne = Path.Combine(outputDirectory, directory);
+            // The file named Meta marks this folder as output. DeleteMetaDirectory looks for it,
+            // so later runs skip the folder.
+            string outputFilenameTwo = Path.Combine(outputDirectory, prefix);
+            string outputFilenameThr = Path.Combine(outputDirectory, directory);
+
+            string outputTextExtension = Path.ChangeExtension(outputFilenameOne, "txt");
+            string outputMetaExtension = Path.ChangeExtension(outputFilenameTwo, "txt");
+            string outputBinaryExtension = Path.ChangeExtension(outputFilenameThr, "esc1024f8");
+
+            if (!Directory.Exists(outputDirectory))
+            {
+                DirectoryInfo item = Directory.CreateDirectory(outputDirectory);
+            }
+
+            if (!File.Exists(outputTextExtension))
+            {
+                using (StreamWriter writer = File.CreateText(outputTextExtension))
+                {
+                    foreach (Form item in control.FormArray)
+                    {
+                        writer.WriteLine(item);
+                    }
+
+                    writer.Flush();
+                    writer.Close();
+                    writer.Dispose();
+                }
+            }
+
+            // Binary layout: each field starts at a fixed 1024-byte slot, at offsets 0, 1024, 2048
+            // and so on up to 7168. The positions are 4-byte integers; the strings use
+            // Encoding.Default with no length prefix; IsDebug is one byte. A string longer than
+            // 1024 bytes runs into the next slot.
+            if (!File.Exists(outputBinaryExtension))
+            {
+                using (MemoryStream memoryStream = new MemoryStream())
+                {
+                    using (BinaryWriter memoryWriter = new BinaryWriter(memoryStream))
+                    {
+                        foreach (Form item in control.FormArray)
+                        {
+                            byte[] byteArrayOne;
+
+                            byteArrayOne = BitConverter.GetBytes(item.Data.PositionOneFirst);
+                            // Every section is written at the same offsets in one stream, and the
+                            // file is recreated each time. The file therefore holds the bytes of
+                            // the last section, plus any longer tail left by an earlier one.
+                            memoryWriter.Seek(0, SeekOrigin.Begin);
+                            memoryWriter.Write(byteArrayOne, 0, byteArrayOne.Length);
+
+                            byte[] byteArrayTwo;
+
+                            byteArrayTwo = BitConverter.GetBytes(item.Data.PositionTwoSecond);
+                            memoryWriter.Seek(1024, SeekOrigin.Begin);
+                            memoryWriter.Write(byteArrayTwo, 0, byteArrayTwo.Length);
+
+                            byte[] byteArrayThr;
+
+                            byteArrayThr = BitConverter.GetBytes(item.Data.PositionThreeThird);
+                            memoryWriter.Seek(2048, SeekOrigin.Begin);
+                            memoryWriter.Write(byteArrayThr, 0, byteArrayThr.Length);
+
+                            byte[] byteHeaderArgumentOneFirst;
+
+                            byteHeaderArgumentOneFirst = Encoding.Default.GetBytes(item.Data.HeaderArgumentOneFirst);
+                            memoryWriter.Seek(3072, SeekOrigin.Begin);
+                            memoryWriter.Write(byteHeaderArgumentOneFirst, 0, byteHeaderArgumentOneFirst.Length);
+
+                            byte[] byteHeaderArgumentTwoSecond;
+
+                            byteHeaderArgumentTwoSecond = Encoding.Default.GetBytes(item.Data.HeaderArgumentTwoSecond);
+                            memoryWriter.Seek(4096, SeekOrigin.Begin);
+                            memoryWriter.Write(byteHeaderArgumentTwoSecond, 0, byteHeaderArgumentTwoSecond.Length);
+
+                            byte[] byteHeaderArgumentThreeThird;
+
+                            byteHeaderArgumentThreeThird = Encoding.Default.GetBytes(item.Data.HeaderArgumentThreeThird);
+                            memoryWriter.Seek(5120, SeekOrigin.Begin);
+                            memoryWriter.Write(byteHeaderArgumentThreeThird, 0, byteHeaderArgumentThreeThird.Length);
+
+                            byte[] byteBodyContentSubstring;
+
+                            byteBodyContentSubstring = Encoding.Default.GetBytes(item.Data.BodyContentSubstring);
+                            memoryWriter.Seek(6144, SeekOrigin.Begin);
+                            memoryWriter.Write(byteBodyContentSubstring, 0, byteBodyContentSubstring.Length);
+
+                            byte byteBoolean;
+
+                            byteBoolean = Convert.ToByte(item.Data.IsDebug);
+                            memoryWriter.Seek(7168, SeekOrigin.Begin);
+                            memoryWriter.Write(byteBoolean);
+
+                            using (FileStream stream = File.Create(outputBinaryExtension))
+                            {
+                                stream.Seek(0, SeekOrigin.Current);
+                                stream.Write(memoryStream.ToArray(), 0, (int) memoryStream.Length);
+
+                                stream.Flush();
+                                stream.Close();
+                                stream.Dispose();
+                            }
+                        }
+
+                        memoryWriter.Flush();
+                        memoryWriter.Close();
+                        memoryWriter.Dispose();
+                    }
+
+                    memoryStream.Flush();
+                    memoryStream.Close();
+                    memoryStream.Dispose();
+                }
+            }
+
+            // Written last, after the data files, as the marker that excludes this folder from
+            // later scans.
+            if (!File.Exists(outputMetaExtension))
+            {
+                using (StreamWriter metaWriter = File.CreateText(outputMetaExtension))
+                {
+                    string metaData = String.Join("\n",
+                        $"",
+                        $"\tO:This is a meta file .",
+                        $"",
+                        $"\to:This file is for replacing purpose(s) ."
+                    );
+                    metaWriter.WriteLine(metaData);
+
+                    metaWriter.Flush();
+                    metaWriter.Close();
+                    metaWriter.Dispose();
+                }
+            }
+
+            return control;
+        }
+
+        public override string ToString()
+            => Data.ToString();
+
+        internal Program()
+        {
+        }
+        
+        ~Program()
+        {
+        }
+
+        internal Program(List<string> argumentList,
+            bool debug)
+        {
+            ProgramData data;
+
+            data = default;
+
+            data.ArgumentList = argumentList;
+
+            if (debug)
+            {
+                data.IsDebug = true;
+            }
+
+            Data = data;
+        }
+
+        /// <summary>
+        /// Keeps the command-line arguments in a static field; MakeProgramDefault copies them into
+        /// ProgramData.
+        /// </summary>
+        internal static void Main
+            (params string[] array_ARGUMENT)
+        {
+            ArgumentArray = array_ARGUMENT;
+
+            Bundle();
+        }
+
+        internal static void Procedure()
+        {
+        }
+
+        internal static void Manual()
+        {
+            ProgramModule module =
+                ProgramModule.ProgramModuleDefault();
+        }
+
+        internal static void Bundle()
+        {
+            Procedure();
+            Manual();
+        }
+
+        static Program()
+        {
+        }
+
+        /// <summary>
+        /// Despite the name, nothing is deleted. It returns the folders that directly contain a
+        /// file whose name without extension is exactly "Meta", which is the marker written by
+        /// FunctionProgramThreeThird.
+        /// </summary>
+        internal string[] DeleteMetaDirectory
+        (
+            string[] directoryArray
+        )
+        {
+            string[] instance = null;
+
+            List<string> list = new List<string>();
+
+            foreach (string directoryValue in directoryArray)
+            {
+                bool metaDirectory = false;
+
+                foreach (string fileValue in Directory.GetFiles(directoryValue))
+                {
+                    string fileValueFilenameWithoutExtension = Path.GetFileNameWithoutExtension(fileValue);
+                    if (!(fileValueFilenameWithoutExtension == "Meta"))
+                    {
+                        continue;
+                    }
+
+                    metaDirectory = true;
+                }
+
+                if (metaDirectory)
+                {
+                    list.Add(directoryValue);
+                }
+            }
+
+            string[] result = list.ToArray();
+
+            instance = result;
+
+            return instance;
+        }
+
+        /// <summary>
+        /// Returns every folder below directory, depth first, with each parent listed before its
+        /// children. The starting folder itself is not included, so files beside the executable are
+        /// never scanned.
+        /// </summary>
+        internal IList DirectoryRecurseTraverseZeroTen
+        (
+            string directory
+        )
+        {
+            IList instance = null;
+
+            Collection<string> collection = new Collection<string>();
+
+            IList result = DirectoryRecurseTraverseTwoSecond
+            (
+                directory: directory,
+                collection: collection
+            );
+
+            instance = result;
+
+            return instance;
+        }
+
+        internal string[] DirectoryRecurseTraverseOneFirst
+        (
+            string directory
+        )
+        {
+            string[] instance = null;
+
+            IList listZeroTen = DirectoryRecurseTraverseZeroTen(directory);
+
+            string[] result = new string[listZeroTen.Count];
+
+            listZeroTen.CopyTo
+            (
+                array: result,
+                index: default
+            );
+
+            instance = result;
+
+            return instance;
+        }
+
+        /// <summary>
+        /// The recursion returns a copy of the shared collection, and the loop continues on that
+        /// copy, so entries added by deeper calls are kept.
+        /// </summary>
+        internal IList DirectoryRecurseTraverseTwoSecond
+        (
+            string directory,
+            Collection<string> collection
+        )
+        {
+            foreach (string directoryValue in Directory.GetDirectories(directory))
+            {
+                collection.Add(directoryValue);
+
+                IEnumerable<string> list = DirectoryRecurseTraverseTwoSecond
+                (
+                    directory: directoryValue,
+                    collection: collection
+                ) as IEnumerable<string>;
+
+                collection = new Collection<string>
+                (
+                    list: new List<string>(list)
+                );
+            }
+            return collection;
+        }
+
+        /// <summary>
+        /// Collects only the files directly inside each folder; the folder list already covers
+        /// every depth.
+        /// </summary>
+        internal string[] FileCollect
+        (
+            string[] directoryArray
+        )
+        {
+            string[] instance = null;
+
+            List<string> list = new List<string>();
+
+            foreach (string directoryValue in directoryArray)
+            {
+                string[] currentFileArray = Directory.GetFiles(directoryValue);
+
+                foreach (string currentFileValue in currentFileArray)
+                {
+                    list.Add(currentFileValue);
+                }
+            }
+
+            string[] result = list.ToArray();
+
+            instance = result;
+
+            return instance;
+        }
+
+        /// <summary>
+        /// Drops files whose immediate parent folder has the same name as an output folder. Only
+        /// the last path segment is compared, not the full path.
+        /// </summary>
+        internal string[] UpdateFile
+        (
+            string[] fileArray,
+            string[] deletedDirectoryArray
+        )
+        {
+            string[] instance = null;
+
+            List<string> list = new List<string>();
+
+            foreach (string currentFileValue in fileArray)
+            {
+                bool metaFile = false;
+
+                string currentDirectoryValueName =
+                    Directory.GetParent(currentFileValue).Name;
+
+                foreach (string deletedDirectoryValue in deletedDirectoryArray)
+                {
+                    string deletedDirectoryValueName =
+                        Path.GetFileName(deletedDirectoryValue);
+
+                    if (!(currentDirectoryValueName == deletedDirectoryValueName))
+                    {
+                        continue;
+                    }
+
+                    metaFile = true;
+                }
+
+                if (metaFile)
+                {
+                    continue;
+                }
+
+                list.Add(item: currentFileValue);
+            }
+
+            string[] result = list.ToArray();
+
+            instance = result;
+
+            return instance;
+        }
+
+        /// <summary>
+        /// Builds the Program through ProgramSequence and records it in Policy.ProgramArrayList.
+        /// Main must have set ArgumentArray first; otherwise the List constructor receives null.
+        /// </summary>
+        internal static Program MakeProgramDefault(
+            bool debug)
+        {
+            Program instance = null;
+
+            List<string> argumentList = new List<string>(ArgumentArray);
+
+            Program result = new ProgramSequence(
+                argumentList: argumentList, debug).Result;
+
+            Policy.ProgramArrayList.Add(result);
+
+            instance = result;
+
+            return instance;
+        }
+
+        internal static Program Runtime_MakeProgramDefault()
+        {
+            Program instance = null;
+            instance = MakeProgramDefault(Policy.ProgramDebugPolicy);
+
+            return instance;
+        }
+    }
+
+
+    internal struct ProgramData
+    {
+        internal List<string> ArgumentList;
+
+        internal bool IsDebug;
+
+        public override string ToString()
+            => String.Join("\n",
+                $"Program :: ProgramData {{",
+                $".data",
+                $"\t~01 ArgumentList: . . . [{ArgumentList.Count}]",
+                $"\t~02 IsDebug: {IsDebug}",
+                $"}}",
+                $"",
+                $"~10 ArgumentList:",
+                $"{String.Join("\n", ArgumentList)}"
+            );
+    }
+
+
+    /// <summary>
+    /// Runs the four stages in order. Each stage reads the results stored by the one before it, so
+    /// the order cannot change.
+    /// </summary>
+    internal struct ProgramModule
+    {
+        internal Program Program;
+        internal ProgramFirst First;
+        internal ProgramSecond Second;
+        internal ProgramThird Third;
+        internal ProgramFourth Fourth;
+
+        internal static ProgramModule ProgramModuleDefault()
+        {
+            ProgramModule instance = default;
+
+            ProgramModule module = default;
+            module.Program = Core.Program.Runtime_MakeProgramDefault();
+
+            module =
+                FunctionOne(module);
+            module =
+                FunctionTwo(module);
+            module =
+                FunctionThree(module);
+            module =
+                FunctionFour(module);
+
+            instance = module;
+
+            return instance;
+        }
+
+        internal static ProgramModule FunctionOne
+        (
+            ProgramModule module
+        )
+        {
+            // The buffer is set before the window because the window may not be larger than the
+            // buffer. Here the buffer is 120 by 1000 and the window 100 by 30. These calls throw
+            // when no console window is attached, or when the size exceeds the screen.
+            Console.BufferWidth = 120;
+            Console.BufferHeight = 1000;
+            Console.SetBufferSize(Console.BufferWidth, Console.BufferHeight);
+
+            Console.WindowWidth = 100;
+            Console.WindowHeight = 30;
+            Console.SetWindowSize(Console.WindowWidth, Console.WindowHeight);
+
+            Console.ResetColor();
+
+            Console.BackgroundColor = ConsoleColor.Blue;
+            Console.ForegroundColor = ConsoleColor.Yellow;
+            // Clear is called after the colors are set so that the whole window takes the new
+            // background.
+            Console.Clear();
+
+            string currentFilenameWithPath =
+                Assembly.GetEntryAssembly().Location;
+
+            string currentDirectory =
+                Path.GetDirectoryName(currentFilenameWithPath);
+
+            ProgramFirst first =
+                new ProgramFirst(currentDirectory, currentFilenameWithPath);
+
+            module.First = first;
+
+            return module;
+        }
+
+        internal static ProgramModule FunctionTwo
+        (
+            ProgramModule module
+        )
+        {
+            string[] directoryArray =
+                module.Program.DirectoryRecurseTraverseOneFirst
+                (
+                    directory: module.First.CurrentDirectory
+                );
+
+            string[] fileArray =
+                module.Program.FileCollect(directoryArray);
+
+            ProgramSecond second =
+                new ProgramSecond(directoryArray, fileArray);
+
+            module.Second = second;
+
+            return module;
+        }
+
+        internal static ProgramModule FunctionThree
+        (
+            ProgramModule module
+        )
+        {
+            // Must run before parsing so that files in earlier output folders are not parsed
+            // again.
+            string[] deletedDirectoryArray =
+                module.Program.DeleteMetaDirectory(module.Second.DirectoryArray);
+
+            string[] updatedFileArray =
+                module.Program.UpdateFile(module.Second.FileArray, deletedDirectoryArray);
+
+            ProgramThird third = new ProgramThird(deletedDirectoryArray, updatedFileArray);
+
+            module.Third = third;
+
+            return module;
+        }
+
+        internal static ProgramModule FunctionFour
+        (
+            ProgramModule module
+        )
+        {
+            // Lists every file about to be parsed.
+            foreach (string updatedFileValue in module.Third.UpdatedFileArray)
+            {
+                Console.WriteLine(updatedFileValue);
+            }
+
+            module.Program.ControlProgramDefault
+            (
+                fileArray: module.Third.UpdatedFileArray
+            );
+
+            ProgramFourth fourth = new ProgramFourth();
+
+            module.Fourth = fourth;
+
+            return module;
+        }
+    }
+
+
+    internal class ProgramFirst
+    {
+        internal string CurrentDirectory;
+        internal string CurrentFilename;
+
+        internal ProgramFirst(string currentDirectory, string currentFilename)
+        {
+            CurrentDirectory = currentDirectory;
+            CurrentFilename = currentFilename;
+        }
+
+        ~ProgramFirst()
+        {
+        }
+    }
+
+
+    internal class ProgramSecond
+    {
+        internal string[] DirectoryArray;
+        internal string[] FileArray;
+
+        internal ProgramSecond(string[] directoryArray, string[] fileArray)
+        {
+            DirectoryArray = directoryArray;
+            FileArray = fileArray;
+        }
+
+        ~ProgramSecond()
+        {
+        }
+    }
+
+
+    internal class ProgramThird
+    {
+        internal string[] DeletedDirectoryArray;
+        internal string[] UpdatedFileArray;
+
+        internal ProgramThird(string[] deletedDirectoryArray, string[] updatedFileArray)
+        {
+            DeletedDirectoryArray = deletedDirectoryArray;
+            UpdatedFileArray = updatedFileArray;
+        }
+
+        ~ProgramThird()
+        {
+        }
+    }
+
+
+    internal class ProgramFourth
+    {
+        internal ProgramFourth()
+        {
+        }
+
+        ~ProgramFourth()
+        {
+        }
+    }
+
+
+    /// <summary>
+    /// Builds a Program from the arguments and stores it in Result, printing them first when debug
+    /// is set.
+    /// </summary>
+    internal class ProgramSequence
+    {
+        internal static void Debug(List<string> argumentList, bool debug)
+        {
+            if (debug)
+            {
+                string debugString = String.Join("\n",
+                    $"Program :: ProgramSequence {{",
+                    $".debug",
+                    $"\t~01 argumentList: . . . [{argumentList.Count}]",
+                    $"\t~02 debug: {debug}",
+                    $"}}",
+                    $"",
+                    $"~10 argumentList:",
+                    $"{String.Join("\n", argumentList)}"
+                );
+
+                Console.Out.WriteLine(debugString);
+            }
+        }
+
+        internal Program Result { get; set; } = null;
+
+        internal ProgramSequence(List<string> argumentList, bool debug)
+        {
+            Debug(argumentList, debug);
+
+            Program result = new Program(argumentList, debug);
+
+            Result = result;
+        }
+        
+        ~ProgramSequence()
+        {
+        }
+    }
+
+
+    /// <summary>
+    /// State passed between the three per-file steps: the path, its decoded text, and the sections
+    /// found in it.
+    /// </summary>
+    internal struct ProgramControl
+    {
+        internal string Current;
+
+        internal string Text;
+
+        internal Form[] FormArray;
+    }
+}
