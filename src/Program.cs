@@ -170,7 +170,9 @@ namespace Core
                             byteArrayOne = BitConverter.GetBytes(item.Data.PositionOneFirst);
                             // Every section is written at the same offsets in one stream, and the
                             // file is recreated each time. The file therefore holds the bytes of
-                            // the last section, plus any longer tail left by an earlier one.
+                            // the last section; the stream is emptied first, so that no longer
+                            // tail of an earlier one is left in it.
+                            memoryStream.SetLength(0);
                             memoryWriter.Seek(0, SeekOrigin.Begin);
                             memoryWriter.Write(byteArrayOne, 0, byteArrayOne.Length);
 
