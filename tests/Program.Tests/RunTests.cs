@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Diagnostics;
+using Xunit;
+
+namespace Core.Tests
+{
+    /// <summary>
+    /// Runs the built Program.exe under Mono in a temporary folder of its own, since it scans
+    /// every folder below its executable.
+    /// </summary>
+    public class RunTests
+    {
+        private static string[] Run(string directory)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "Program.exe")
+            {
+                WorkingDirectory = directory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            info.EnvironmentVariables["TERM"] = "dumb";
+
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+
+                Assert.True(process.ExitCode == 0, error);
+
+                return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Select(line => line.Trim()).ToArray();
+            }
+        }
+
+        private static string Write(string directory, string name, string text)
+        {
+            Directory.CreateDirectory(directory);
+            string path = Path.Combine(directory, name);
+            File.WriteAllText(path, text);
+
+            return path;
+        }
+
+        [Fact]
+        public void RunWritesOneOutputFolderPerFileWithSectionsAndSkipsThemLater()
+        {
+            string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(root);
+            File.Copy(typeof(Program).Assembly.Location, Path.Combine(root, "Program.exe"));
+
+            string two = Write(Path.Combine(root, "input"), "two.txt",
+                "x .a b c, hello there ..... .d e, world  .....");
+            string none = Write(Path.Combine(root, "input"), "none.txt", "no sections here, at all");
+            string nested = Write(Path.Combine(root, "input", "deeper"), "one.txt", ".h1 h2 h3, body .....");
+            string[] inputs = { two, none, nested };
+
+            Assert.Equal(inputs.OrderBy(path => path), Run(root).OrderBy(path => path));
+
+            string[] outputs = Directory.GetDirectories(root).Where(path => path != Path.Combine(root, "input")).ToArray();
+            Assert.Equal(2, outputs.Length);
+
+            Func<string, string> textOf = path => File.ReadAllText(
+                Path.Combine(path, Path.GetFileNameWithoutExtension(path) + ".txt"));
+            string twoText = outputs.Select(textOf).Single(text => text.Contains("world"));
+            Assert.Contains("\t~01 PositionOneFirst: 2\n", twoText);
+            Assert.Contains("\t~02 PositionTwoSecond: 8\n", twoText);
+            Assert.Contains("\t~03 PositionThreeThird: 22\n", twoText);
+            Assert.Contains("\t~04 HeaderArgumentOneFirst: .a\n\t~05 HeaderArgumentTwoSecond: b\n", twoText);
+            Assert.Contains("\t~01 PositionOneFirst: 28\n", twoText);
+            Assert.Contains("\t~06 HeaderArgumentThreeThird: \n\t~07 BodyContentSubstring: world\n", twoText);
+
+            Assert.All(outputs, path => Assert.True(File.Exists(Path.Combine(path, "Meta.txt"))));
+            Assert.Contains(outputs, path => textOf(path).Contains("\t~07 BodyContentSubstring: body\n"));
+
+            // The binary file holds the last section in fixed 1024-byte slots, with nothing left
+            // of the longer first one.
+            string twoOutput = outputs.Single(path => textOf(path) == twoText);
+            byte[] binary = File.ReadAllBytes(Path.Combine(twoOutput, Path.GetFileNameWithoutExtension(twoOutput) + ".esc1024f8"));
+            Assert.Equal(7169, binary.Length);
+            Assert.Equal(28, BitConverter.ToInt32(binary, 0));
+            Assert.Equal(32, BitConverter.ToInt32(binary, 1024));
+            Assert.Equal(41, BitConverter.ToInt32(binary, 2048));
+            Assert.Equal(".d\0", Encoding.ASCII.GetString(binary, 3072, 3));
+            Assert.Equal("e\0", Encoding.ASCII.GetString(binary, 4096, 2));
+            Assert.Equal(0, binary[5120]);
+            Assert.Equal("world\0", Encoding.ASCII.GetString(binary, 6144, 6));
+            Assert.Equal(0, binary[7168]);
+
+            Assert.Equal(inputs.OrderBy(path => path), Run(root).OrderBy(path => path));
+            Assert.Equal(4, Directory.GetDirectories(root).Length - 1);
+
+            Directory.Delete(root, true);
+        }
+    }
+}
