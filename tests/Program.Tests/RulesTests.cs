@@ -25,7 +25,8 @@ namespace Core.Tests
         public void ParserKeepsThreeHeaderTokensAndLeavesPositionOnTheLastDot()
         {
             int position = 0;
-            Form form = Form.MakeFormDefault(ref position, "x .a b c d, hello ..... .e, f .....", false);
+            string text = "x .a b c d, hello ..... .e, f .....";
+            Form form = Form.MakeFormDefault(ref position, text, false);
 
             Assert.Equal(".a", form.Data.HeaderArgumentOneFirst);
             Assert.Equal("c", form.Data.HeaderArgumentThreeThird);
@@ -33,7 +34,7 @@ namespace Core.Tests
             Assert.Equal(22, position);
 
             position++;
-            form = Form.MakeFormDefault(ref position, "x .a b c d, hello ..... .e, f .....", false);
+            form = Form.MakeFormDefault(ref position, text, false);
 
             Assert.Equal(24, form.Data.PositionOneFirst);
             Assert.Equal(".e", form.Data.HeaderArgumentOneFirst);

@@ -66,7 +66,8 @@ namespace Core.Tests
 
             Func<string, string> textOf = path => File.ReadAllText(
                 Path.Combine(path, Path.GetFileNameWithoutExtension(path) + ".txt"));
-            string twoText = outputs.Select(textOf).Single(text => text.Contains("world"));
+            string twoOutput = outputs.Single(path => textOf(path).Contains("world"));
+            string twoText = textOf(twoOutput);
             Assert.Contains("\t~01 PositionOneFirst: 2\n", twoText);
             Assert.Contains("\t~02 PositionTwoSecond: 8\n", twoText);
             Assert.Contains("\t~03 PositionThreeThird: 22\n", twoText);
@@ -79,7 +80,6 @@ namespace Core.Tests
 
             // The binary file holds the last section in fixed 1024-byte slots, with nothing left
             // of the longer first one.
-            string twoOutput = outputs.Single(path => textOf(path) == twoText);
             byte[] binary = File.ReadAllBytes(Path.Combine(twoOutput, Path.GetFileNameWithoutExtension(twoOutput) + ".esc1024f8"));
             Assert.Equal(7169, binary.Length);
             Assert.Equal(28, BitConverter.ToInt32(binary, 0));
