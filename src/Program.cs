@@ -73,8 +73,9 @@ namespace Core
         }
 
         /// <summary>
-        /// Calls the parser at every index. The parser moves i past each section it finds, so the
-        /// scan continues after that section.
+        /// Calls the parser from index 0. The parser moves i past each section it finds, so the
+        /// scan continues after that section. When it finds none, no later index holds one either,
+        /// so the scan stops there.
         /// </summary>
         internal static ProgramControl FunctionProgramTwoSecond
         (
@@ -86,12 +87,12 @@ namespace Core
             for (int i = 0; i != control.Text.Length; ++i)
             {
                 Form form = Form.Runtime_MakeFormDefault(ref i, control.Text);
-                if (form != null)
+                if (form == null)
                 {
-                    formList.Add(form);
+                    break;
                 }
 
-                continue;
+                formList.Add(form);
             }
 
             Form[] formArray = formList.ToArray();
@@ -153,80 +154,80 @@ namespace Core
                 }
             }
 
-            // Binary layout: each field starts at a fixed 1024-byte slot, at offsets 0, 1024, 2048
+            // Binary layout: one record of eight 1024-byte slots per section, the records 8192
+            // bytes apart. In a record each field starts at a fixed slot, at offsets 0, 1024, 2048
             // and so on up to 7168. The positions are 4-byte integers; the strings use
             // Encoding.Default with no length prefix; IsDebug is one byte. A string longer than
-            // 1024 bytes runs into the next slot.
+            // 1024 bytes is cut at the end of its slot.
             if (!File.Exists(outputBinaryExtension))
             {
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     using (BinaryWriter memoryWriter = new BinaryWriter(memoryStream))
                     {
+                        int recordOffset = 0;
+
                         foreach (Form item in control.FormArray)
                         {
                             byte[] byteArrayOne;
 
                             byteArrayOne = BitConverter.GetBytes(item.Data.PositionOneFirst);
-                            // Every section is written at the same offsets in one stream, and the
-                            // file is recreated each time. The file therefore holds the bytes of
-                            // the last section; the stream is emptied first, so that no longer
-                            // tail of an earlier one is left in it.
-                            memoryStream.SetLength(0);
-                            memoryWriter.Seek(0, SeekOrigin.Begin);
+                            memoryWriter.Seek(recordOffset, SeekOrigin.Begin);
                             memoryWriter.Write(byteArrayOne, 0, byteArrayOne.Length);
 
                             byte[] byteArrayTwo;
 
                             byteArrayTwo = BitConverter.GetBytes(item.Data.PositionTwoSecond);
-                            memoryWriter.Seek(1024, SeekOrigin.Begin);
+                            memoryWriter.Seek(recordOffset + 1024, SeekOrigin.Begin);
                             memoryWriter.Write(byteArrayTwo, 0, byteArrayTwo.Length);
 
                             byte[] byteArrayThr;
 
                             byteArrayThr = BitConverter.GetBytes(item.Data.PositionThreeThird);
-                            memoryWriter.Seek(2048, SeekOrigin.Begin);
+                            memoryWriter.Seek(recordOffset + 2048, SeekOrigin.Begin);
                             memoryWriter.Write(byteArrayThr, 0, byteArrayThr.Length);
 
                             byte[] byteHeaderArgumentOneFirst;
 
                             byteHeaderArgumentOneFirst = Encoding.Default.GetBytes(item.Data.HeaderArgumentOneFirst);
-                            memoryWriter.Seek(3072, SeekOrigin.Begin);
-                            memoryWriter.Write(byteHeaderArgumentOneFirst, 0, byteHeaderArgumentOneFirst.Length);
+                            memoryWriter.Seek(recordOffset + 3072, SeekOrigin.Begin);
+                            memoryWriter.Write(byteHeaderArgumentOneFirst, 0, Math.Min(byteHeaderArgumentOneFirst.Length, 1024));
 
                             byte[] byteHeaderArgumentTwoSecond;
 
                             byteHeaderArgumentTwoSecond = Encoding.Default.GetBytes(item.Data.HeaderArgumentTwoSecond);
-                            memoryWriter.Seek(4096, SeekOrigin.Begin);
-                            memoryWriter.Write(byteHeaderArgumentTwoSecond, 0, byteHeaderArgumentTwoSecond.Length);
+                            memoryWriter.Seek(recordOffset + 4096, SeekOrigin.Begin);
+                            memoryWriter.Write(byteHeaderArgumentTwoSecond, 0, Math.Min(byteHeaderArgumentTwoSecond.Length, 1024));
 
                             byte[] byteHeaderArgumentThreeThird;
 
                             byteHeaderArgumentThreeThird = Encoding.Default.GetBytes(item.Data.HeaderArgumentThreeThird);
-                            memoryWriter.Seek(5120, SeekOrigin.Begin);
-                            memoryWriter.Write(byteHeaderArgumentThreeThird, 0, byteHeaderArgumentThreeThird.Length);
+                            memoryWriter.Seek(recordOffset + 5120, SeekOrigin.Begin);
+                            memoryWriter.Write(byteHeaderArgumentThreeThird, 0, Math.Min(byteHeaderArgumentThreeThird.Length, 1024));
 
                             byte[] byteBodyContentSubstring;
 
                             byteBodyContentSubstring = Encoding.Default.GetBytes(item.Data.BodyContentSubstring);
-                            memoryWriter.Seek(6144, SeekOrigin.Begin);
-                            memoryWriter.Write(byteBodyContentSubstring, 0, byteBodyContentSubstring.Length);
+                            memoryWriter.Seek(recordOffset + 6144, SeekOrigin.Begin);
+                            memoryWriter.Write(byteBodyContentSubstring, 0, Math.Min(byteBodyContentSubstring.Length, 1024));
 
                             byte byteBoolean;
 
                             byteBoolean = Convert.ToByte(item.Data.IsDebug);
-                            memoryWriter.Seek(7168, SeekOrigin.Begin);
+                            memoryWriter.Seek(recordOffset + 7168, SeekOrigin.Begin);
                             memoryWriter.Write(byteBoolean);
 
-                            using (FileStream stream = File.Create(outputBinaryExtension))
-                            {
-                                stream.Seek(0, SeekOrigin.Current);
-                                stream.Write(memoryStream.ToArray(), 0, (int) memoryStream.Length);
+                            recordOffset += 8192;
+                        }
 
-                                stream.Flush();
-                                stream.Close();
-                                stream.Dispose();
-                            }
+                        using (FileStream stream = File.Create(outputBinaryExtension))
+                        {
+                            stream.Seek(0, SeekOrigin.Current);
+                            stream.Write(memoryStream.ToArray(), 0, (int) memoryStream.Length);
+
+                            stream.Flush();
+                            stream.Close();
+                            stream.Dispose();
                         }
 
                         memoryWriter.Flush();

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Diagnostics;
 using Xunit;
 
 namespace Core.Tests
@@ -40,6 +42,19 @@ namespace Core.Tests
             Assert.Equal(".e", form.Data.HeaderArgumentOneFirst);
             Assert.Equal(string.Empty, form.Data.HeaderArgumentTwoSecond);
             Assert.Equal(string.Empty, form.Data.HeaderArgumentThreeThird);
+        }
+
+        [Fact]
+        public void ScanStopsAfterTheLastSectionInsteadOfParsingAtEveryLaterIndex()
+        {
+            ProgramControl control = default;
+            control.Text = ".a, first ..... " + string.Concat(Enumerable.Repeat("Plain text, no section. ", 4000));
+
+            Stopwatch watch = Stopwatch.StartNew();
+            control = Program.FunctionProgramTwoSecond(control);
+
+            Assert.Single(control.FormArray);
+            Assert.True(watch.Elapsed.TotalSeconds < 5, watch.Elapsed.ToString());
         }
 
         [Fact]

@@ -56,7 +56,8 @@ namespace Core.Tests
             string two = Write(Path.Combine(root, "input"), "two.txt",
                 "x .a b c, hello there ..... .d e, world  .....");
             string none = Write(Path.Combine(root, "input"), "none.txt", "no sections here, at all");
-            string nested = Write(Path.Combine(root, "input", "deeper"), "one.txt", ".h1 h2 h3, body .....");
+            string longBody = new string('b', 1100);
+            string nested = Write(Path.Combine(root, "input", "deeper"), "one.txt", ".h1 h2 h3, " + longBody + " .....");
             string[] inputs = { two, none, nested };
 
             Assert.Equal(inputs.OrderBy(path => path), Run(root).OrderBy(path => path));
@@ -76,19 +77,29 @@ namespace Core.Tests
             Assert.Contains("\t~06 HeaderArgumentThreeThird: \n\t~07 BodyContentSubstring: world\n", twoText);
 
             Assert.All(outputs, path => Assert.True(File.Exists(Path.Combine(path, "Meta.txt"))));
-            Assert.Contains(outputs, path => textOf(path).Contains("\t~07 BodyContentSubstring: body\n"));
+            string longOutput = outputs.Single(path => textOf(path).Contains("\t~07 BodyContentSubstring: " + longBody + "\n"));
 
-            // The binary file holds the last section in fixed 1024-byte slots, with nothing left
-            // of the longer first one.
-            byte[] binary = File.ReadAllBytes(Path.Combine(twoOutput, Path.GetFileNameWithoutExtension(twoOutput) + ".esc1024f8"));
+            // The binary file holds a record of fixed 1024-byte slots per section, 8192 bytes
+            // apart, with nothing left of the longer first section in the second record.
+            Func<string, byte[]> binaryOf = path => File.ReadAllBytes(
+                Path.Combine(path, Path.GetFileNameWithoutExtension(path) + ".esc1024f8"));
+            byte[] binary = binaryOf(twoOutput);
+            Assert.Equal(8192 + 7169, binary.Length);
+            Assert.Equal(2, BitConverter.ToInt32(binary, 0));
+            Assert.Equal("hello there\0", Encoding.ASCII.GetString(binary, 6144, 12));
+            Assert.Equal(28, BitConverter.ToInt32(binary, 8192));
+            Assert.Equal(32, BitConverter.ToInt32(binary, 8192 + 1024));
+            Assert.Equal(41, BitConverter.ToInt32(binary, 8192 + 2048));
+            Assert.Equal(".d\0", Encoding.ASCII.GetString(binary, 8192 + 3072, 3));
+            Assert.Equal("e\0", Encoding.ASCII.GetString(binary, 8192 + 4096, 2));
+            Assert.Equal(0, binary[8192 + 5120]);
+            Assert.Equal("world\0", Encoding.ASCII.GetString(binary, 8192 + 6144, 6));
+            Assert.Equal(0, binary[8192 + 7168]);
+
+            // A body longer than its slot is cut there, so the debug flag after it stays intact.
+            binary = binaryOf(longOutput);
             Assert.Equal(7169, binary.Length);
-            Assert.Equal(28, BitConverter.ToInt32(binary, 0));
-            Assert.Equal(32, BitConverter.ToInt32(binary, 1024));
-            Assert.Equal(41, BitConverter.ToInt32(binary, 2048));
-            Assert.Equal(".d\0", Encoding.ASCII.GetString(binary, 3072, 3));
-            Assert.Equal("e\0", Encoding.ASCII.GetString(binary, 4096, 2));
-            Assert.Equal(0, binary[5120]);
-            Assert.Equal("world\0", Encoding.ASCII.GetString(binary, 6144, 6));
+            Assert.Equal(longBody.Substring(0, 1024), Encoding.ASCII.GetString(binary, 6144, 1024));
             Assert.Equal(0, binary[7168]);
 
             Assert.Equal(inputs.OrderBy(path => path), Run(root).OrderBy(path => path));
