@@ -105,15 +105,11 @@ namespace Core
         /// </summary>
         internal static Form MakeFormDefault(ref int position, string text, bool debug)
         {
-            Form instance = default;
-
             Form result = new FormSequence(ref position, text, debug).Result;
 
             Policy.FormArrayList.Add(result);
 
-            instance = result;
-
-            return instance;
+            return result;
         }
 
         /// <summary>
@@ -121,10 +117,7 @@ namespace Core
         /// </summary>
         internal static Form Runtime_MakeFormDefault(ref int position, string text)
         {
-            Form instance = null;
-            instance = MakeFormDefault(ref position, text, Policy.FormDebugPolicy);
-
-            return instance;
+            return MakeFormDefault(ref position, text, Policy.FormDebugPolicy);
         }
     }
 
@@ -211,9 +204,7 @@ namespace Core
             string[] arrayTrim = new string[array.Length];
             for (int i = 0; i != arrayTrim.Length; ++i)
             {
-                string val = array[i].Trim();
-
-                arrayTrim[i] = val;
+                arrayTrim[i] = array[i].Trim();
             }
 
             string headerArgumentOneFirst;
@@ -270,7 +261,7 @@ namespace Core
 
             if (instanceAttribute)
             {
-                Form result = new Form(
+                Result = new Form(
                     FourQuoteChar_Firstly,
                     FourQuoteChar_Secondly,
                     FiveQuoteChar_Secondly,
@@ -280,8 +271,6 @@ namespace Core
                     bodyContentSubstring,
                     debug
                 );
-
-                Result = result;
             }
 
             if (instanceAttribute)

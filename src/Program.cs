@@ -30,13 +30,11 @@ namespace Core
         {
             foreach (string fileValue in fileArray)
             {
-                string current = fileValue as string;
-
                 ProgramControl control;
 
                 control = default;
 
-                control.Current = current;
+                control.Current = fileValue;
 
                 control =
                     FunctionProgramOneFirst(control);
@@ -63,8 +61,7 @@ namespace Core
                 byte[] totalArray = new byte[totalLength];
                 stream.Read(totalArray, 0, totalArray.Length);
 
-                string text = Encoding.Default.GetString(totalArray);
-                control.Text = text;
+                control.Text = Encoding.Default.GetString(totalArray);
 
                 stream.Close();
                 stream.Dispose();
@@ -95,9 +92,7 @@ namespace Core
                 formList.Add(form);
             }
 
-            Form[] formArray = formList.ToArray();
-
-            control.FormArray = formArray;
+            control.FormArray = formList.ToArray();
 
             return control;
         }
@@ -128,15 +123,14 @@ namespace Core
             // The file named Meta marks this folder as output. DeleteMetaDirectory looks for it,
             // so later runs skip the folder.
             string outputFilenameTwo = Path.Combine(outputDirectory, prefix);
-            string outputFilenameThr = Path.Combine(outputDirectory, directory);
 
             string outputTextExtension = Path.ChangeExtension(outputFilenameOne, "txt");
             string outputMetaExtension = Path.ChangeExtension(outputFilenameTwo, "txt");
-            string outputBinaryExtension = Path.ChangeExtension(outputFilenameThr, "esc1024f8");
+            string outputBinaryExtension = Path.ChangeExtension(outputFilenameOne, "esc1024f8");
 
             if (!Directory.Exists(outputDirectory))
             {
-                DirectoryInfo item = Directory.CreateDirectory(outputDirectory);
+                Directory.CreateDirectory(outputDirectory);
             }
 
             if (!File.Exists(outputTextExtension))
@@ -222,7 +216,6 @@ namespace Core
 
                         using (FileStream stream = File.Create(outputBinaryExtension))
                         {
-                            stream.Seek(0, SeekOrigin.Current);
                             stream.Write(memoryStream.ToArray(), 0, (int) memoryStream.Length);
 
                             stream.Flush();
@@ -334,8 +327,6 @@ namespace Core
             string[] directoryArray
         )
         {
-            string[] instance = null;
-
             List<string> list = new List<string>();
 
             foreach (string directoryValue in directoryArray)
@@ -359,11 +350,7 @@ namespace Core
                 }
             }
 
-            string[] result = list.ToArray();
-
-            instance = result;
-
-            return instance;
+            return list.ToArray();
         }
 
         /// <summary>
@@ -376,19 +363,13 @@ namespace Core
             string directory
         )
         {
-            IList instance = null;
-
             Collection<string> collection = new Collection<string>();
 
-            IList result = DirectoryRecurseTraverseTwoSecond
+            return DirectoryRecurseTraverseTwoSecond
             (
                 directory: directory,
                 collection: collection
             );
-
-            instance = result;
-
-            return instance;
         }
 
         internal string[] DirectoryRecurseTraverseOneFirst
@@ -396,8 +377,6 @@ namespace Core
             string directory
         )
         {
-            string[] instance = null;
-
             IList listZeroTen = DirectoryRecurseTraverseZeroTen(directory);
 
             string[] result = new string[listZeroTen.Count];
@@ -408,9 +387,7 @@ namespace Core
                 index: default
             );
 
-            instance = result;
-
-            return instance;
+            return result;
         }
 
         /// <summary>
@@ -450,8 +427,6 @@ namespace Core
             string[] directoryArray
         )
         {
-            string[] instance = null;
-
             List<string> list = new List<string>();
 
             foreach (string directoryValue in directoryArray)
@@ -464,11 +439,7 @@ namespace Core
                 }
             }
 
-            string[] result = list.ToArray();
-
-            instance = result;
-
-            return instance;
+            return list.ToArray();
         }
 
         /// <summary>
@@ -481,8 +452,6 @@ namespace Core
             string[] deletedDirectoryArray
         )
         {
-            string[] instance = null;
-
             List<string> list = new List<string>();
 
             foreach (string currentFileValue in fileArray)
@@ -513,11 +482,7 @@ namespace Core
                 list.Add(item: currentFileValue);
             }
 
-            string[] result = list.ToArray();
-
-            instance = result;
-
-            return instance;
+            return list.ToArray();
         }
 
         /// <summary>
@@ -527,8 +492,6 @@ namespace Core
         internal static Program MakeProgramDefault(
             bool debug)
         {
-            Program instance = null;
-
             List<string> argumentList = new List<string>(ArgumentArray);
 
             Program result = new ProgramSequence(
@@ -536,17 +499,12 @@ namespace Core
 
             Policy.ProgramArrayList.Add(result);
 
-            instance = result;
-
-            return instance;
+            return result;
         }
 
         internal static Program Runtime_MakeProgramDefault()
         {
-            Program instance = null;
-            instance = MakeProgramDefault(Policy.ProgramDebugPolicy);
-
-            return instance;
+            return MakeProgramDefault(Policy.ProgramDebugPolicy);
         }
     }
 
@@ -585,8 +543,6 @@ namespace Core
 
         internal static ProgramModule ProgramModuleDefault()
         {
-            ProgramModule instance = default;
-
             ProgramModule module = default;
             module.Program = Core.Program.Runtime_MakeProgramDefault();
 
@@ -599,9 +555,7 @@ namespace Core
             module =
                 FunctionFour(module);
 
-            instance = module;
-
-            return instance;
+            return module;
         }
 
         internal static ProgramModule FunctionOne
@@ -803,9 +757,7 @@ namespace Core
         {
             Debug(argumentList, debug);
 
-            Program result = new Program(argumentList, debug);
-
-            Result = result;
+            Result = new Program(argumentList, debug);
         }
         
         ~ProgramSequence()
