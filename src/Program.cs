@@ -23,7 +23,7 @@ namespace Core
         /// Each file is read, parsed and written in that order; the later steps depend on Text and
         /// FormArray set by the earlier ones.
         /// </summary>
-        internal void ControlProgramDefault
+        internal void ProcessFiles
         (
             string[] fileArray
         )
@@ -37,11 +37,11 @@ namespace Core
                 control.Current = fileValue;
 
                 control =
-                    FunctionProgramOneFirst(control);
+                    ReadText(control);
                 control =
-                    FunctionProgramTwoSecond(control);
+                    ParseForms(control);
                 control =
-                    FunctionProgramThreeThird(control);
+                    WriteOutput(control);
             }
         }
 
@@ -49,7 +49,7 @@ namespace Core
         /// Reads the whole file and decodes it with Encoding.Default, the system ANSI code page on
         /// .NET Framework. Files over 2 GB cannot fit one byte array.
         /// </summary>
-        internal static ProgramControl FunctionProgramOneFirst
+        internal static ProgramControl ReadText
         (
             ProgramControl control
         )
@@ -74,7 +74,7 @@ namespace Core
         /// scan continues after that section. When it finds none, no later index holds one either,
         /// so the scan stops there.
         /// </summary>
-        internal static ProgramControl FunctionProgramTwoSecond
+        internal static ProgramControl ParseForms
         (
             ProgramControl control
         )
@@ -100,7 +100,7 @@ namespace Core
         /// <summary>
         /// Writes nothing for a file without sections, so no empty output folder is created.
         /// </summary>
-        internal static ProgramControl FunctionProgramThreeThird
+        internal static ProgramControl WriteOutput
         (
             ProgramControl control
         )
@@ -117,12 +117,12 @@ namespace Core
             // replaces ".ijk", so the text file becomes "abcdefgh.txt" and the binary file
             // "abcdefgh.esc1024f8".
             string directory = Path.GetRandomFileName();
-            string prefix = "Meta";
+            string metaName = "Meta";
             string outputDirectory = Path.Combine(currentExecutable, directory);
             string outputFilenameOne = Path.Combine(outputDirectory, directory);
             // The file named Meta marks this folder as output. DeleteMetaDirectory looks for it,
             // so later runs skip the folder.
-            string outputFilenameTwo = Path.Combine(outputDirectory, prefix);
+            string outputFilenameTwo = Path.Combine(outputDirectory, metaName);
 
             string outputTextExtension = Path.ChangeExtension(outputFilenameOne, "txt");
             string outputMetaExtension = Path.ChangeExtension(outputFilenameTwo, "txt");
@@ -320,7 +320,7 @@ namespace Core
         /// <summary>
         /// Despite the name, nothing is deleted. It returns the folders that directly contain a
         /// file whose name without extension is exactly "Meta", which is the marker written by
-        /// FunctionProgramThreeThird.
+        /// WriteOutput.
         /// </summary>
         internal string[] DeleteMetaDirectory
         (
@@ -649,7 +649,7 @@ namespace Core
                 Console.WriteLine(updatedFileValue);
             }
 
-            module.Program.ControlProgramDefault
+            module.Program.ProcessFiles
             (
                 fileArray: module.Third.UpdatedFileArray
             );

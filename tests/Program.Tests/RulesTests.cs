@@ -51,7 +51,7 @@ namespace Core.Tests
             control.Text = ".a, first ..... " + string.Concat(Enumerable.Repeat("Plain text, no section. ", 4000));
 
             Stopwatch watch = Stopwatch.StartNew();
-            control = Program.FunctionProgramTwoSecond(control);
+            control = Program.ParseForms(control);
 
             Assert.Single(control.FormArray);
             Assert.True(watch.Elapsed.TotalSeconds < 5, watch.Elapsed.ToString());
