@@ -120,7 +120,7 @@ namespace Core
             string metaName = "Meta";
             string outputDirectory = Path.Combine(currentExecutable, directory);
             string outputFilenameOne = Path.Combine(outputDirectory, directory);
-            // The file named Meta marks this folder as output. DeleteMetaDirectory looks for it,
+            // The file named Meta marks this folder as output. FindMetaDirectory looks for it,
             // so later runs skip the folder.
             string outputFilenameTwo = Path.Combine(outputDirectory, metaName);
 
@@ -318,11 +318,10 @@ namespace Core
         }
 
         /// <summary>
-        /// Despite the name, nothing is deleted. It returns the folders that directly contain a
-        /// file whose name without extension is exactly "Meta", which is the marker written by
-        /// WriteOutput.
+        /// Returns the folders that directly contain a file whose name without extension is exactly
+        /// "Meta", which is the marker written by WriteOutput.
         /// </summary>
-        internal string[] DeleteMetaDirectory
+        internal string[] FindMetaDirectory
         (
             string[] directoryArray
         )
@@ -358,30 +357,30 @@ namespace Core
         /// children. The starting folder itself is not included, so files beside the executable are
         /// never scanned.
         /// </summary>
-        internal IList DirectoryRecurseTraverseZeroTen
+        internal IList DirectoryRecurseTraverseList
         (
             string directory
         )
         {
             Collection<string> collection = new Collection<string>();
 
-            return DirectoryRecurseTraverseTwoSecond
+            return DirectoryRecurseTraverseCollection
             (
                 directory: directory,
                 collection: collection
             );
         }
 
-        internal string[] DirectoryRecurseTraverseOneFirst
+        internal string[] DirectoryRecurseTraverse
         (
             string directory
         )
         {
-            IList listZeroTen = DirectoryRecurseTraverseZeroTen(directory);
+            IList directoryList = DirectoryRecurseTraverseList(directory);
 
-            string[] result = new string[listZeroTen.Count];
+            string[] result = new string[directoryList.Count];
 
-            listZeroTen.CopyTo
+            directoryList.CopyTo
             (
                 array: result,
                 index: default
@@ -394,7 +393,7 @@ namespace Core
         /// The recursion returns a copy of the shared collection, and the loop continues on that
         /// copy, so entries added by deeper calls are kept.
         /// </summary>
-        internal IList DirectoryRecurseTraverseTwoSecond
+        internal IList DirectoryRecurseTraverseCollection
         (
             string directory,
             Collection<string> collection
@@ -404,7 +403,7 @@ namespace Core
             {
                 collection.Add(directoryValue);
 
-                IEnumerable<string> list = DirectoryRecurseTraverseTwoSecond
+                IEnumerable<string> list = DirectoryRecurseTraverseCollection
                 (
                     directory: directoryValue,
                     collection: collection
@@ -446,10 +445,10 @@ namespace Core
         /// Drops files whose immediate parent folder has the same name as an output folder. Only
         /// the last path segment is compared, not the full path.
         /// </summary>
-        internal string[] UpdateFile
+        internal string[] SkipMetaDirectoryFile
         (
             string[] fileArray,
-            string[] deletedDirectoryArray
+            string[] metaDirectoryArray
         )
         {
             List<string> list = new List<string>();
@@ -461,12 +460,12 @@ namespace Core
                 string currentDirectoryValueName =
                     Directory.GetParent(currentFileValue).Name;
 
-                foreach (string deletedDirectoryValue in deletedDirectoryArray)
+                foreach (string metaDirectoryValue in metaDirectoryArray)
                 {
-                    string deletedDirectoryValueName =
-                        Path.GetFileName(deletedDirectoryValue);
+                    string metaDirectoryValueName =
+                        Path.GetFileName(metaDirectoryValue);
 
-                    if (!(currentDirectoryValueName == deletedDirectoryValueName))
+                    if (!(currentDirectoryValueName == metaDirectoryValueName))
                     {
                         continue;
                     }
@@ -602,7 +601,7 @@ namespace Core
         )
         {
             string[] directoryArray =
-                module.Program.DirectoryRecurseTraverseOneFirst
+                module.Program.DirectoryRecurseTraverse
                 (
                     directory: module.First.CurrentDirectory
                 );
@@ -625,13 +624,13 @@ namespace Core
         {
             // Must run before parsing so that files in earlier output folders are not parsed
             // again.
-            string[] deletedDirectoryArray =
-                module.Program.DeleteMetaDirectory(module.Second.DirectoryArray);
+            string[] metaDirectoryArray =
+                module.Program.FindMetaDirectory(module.Second.DirectoryArray);
 
             string[] updatedFileArray =
-                module.Program.UpdateFile(module.Second.FileArray, deletedDirectoryArray);
+                module.Program.SkipMetaDirectoryFile(module.Second.FileArray, metaDirectoryArray);
 
-            ProgramThird third = new ProgramThird(deletedDirectoryArray, updatedFileArray);
+            ProgramThird third = new ProgramThird(metaDirectoryArray, updatedFileArray);
 
             module.Third = third;
 
@@ -699,12 +698,12 @@ namespace Core
 
     internal class ProgramThird
     {
-        internal string[] DeletedDirectoryArray;
+        internal string[] MetaDirectoryArray;
         internal string[] UpdatedFileArray;
 
-        internal ProgramThird(string[] deletedDirectoryArray, string[] updatedFileArray)
+        internal ProgramThird(string[] metaDirectoryArray, string[] updatedFileArray)
         {
-            DeletedDirectoryArray = deletedDirectoryArray;
+            MetaDirectoryArray = metaDirectoryArray;
             UpdatedFileArray = updatedFileArray;
         }
 

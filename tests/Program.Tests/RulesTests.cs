@@ -79,18 +79,18 @@ namespace Core.Tests
             File.WriteAllText(Path.Combine(directoryArray[4], "Meta.txt"), "");
 
             Program program = new Program();
-            string[] deleted = program.DeleteMetaDirectory(directoryArray);
+            string[] metaDirectoryArray = program.FindMetaDirectory(directoryArray);
             Directory.Delete(root, true);
 
-            Assert.Equal(new[] { directoryArray[0], directoryArray[1], directoryArray[4] }, deleted);
+            Assert.Equal(new[] { directoryArray[0], directoryArray[1], directoryArray[4] }, metaDirectoryArray);
 
             string kept = Path.Combine(root, "withMetadata", "a.txt");
-            string[] updated = program.UpdateFile(new[]
+            string[] updated = program.SkipMetaDirectoryFile(new[]
             {
                 Path.Combine(root, "withText", "a.txt"),
                 Path.Combine(root, "elsewhere", "child", "b.txt"),
                 kept
-            }, deleted);
+            }, metaDirectoryArray);
 
             Assert.Equal(new[] { kept }, updated);
         }
