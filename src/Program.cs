@@ -290,9 +290,9 @@ namespace Core
         /// ProgramData.
         /// </summary>
         internal static void Main
-            (params string[] array_ARGUMENT)
+            (params string[] argumentArray)
         {
-            ArgumentArray = array_ARGUMENT;
+            ArgumentArray = argumentArray;
 
             Bundle();
         }
@@ -301,7 +301,7 @@ namespace Core
         {
         }
 
-        internal static void Manual()
+        internal static void RunModule()
         {
             ProgramModule module =
                 ProgramModule.ProgramModuleDefault();
@@ -310,7 +310,7 @@ namespace Core
         internal static void Bundle()
         {
             Procedure();
-            Manual();
+            RunModule();
         }
 
         static Program()
@@ -546,18 +546,18 @@ namespace Core
             module.Program = Core.Program.Runtime_MakeProgramDefault();
 
             module =
-                FunctionOne(module);
+                Initialize(module);
             module =
-                FunctionTwo(module);
+                CollectFiles(module);
             module =
-                FunctionThree(module);
+                SkipMetaDirectories(module);
             module =
-                FunctionFour(module);
+                ProcessFiles(module);
 
             return module;
         }
 
-        internal static ProgramModule FunctionOne
+        internal static ProgramModule Initialize
         (
             ProgramModule module
         )
@@ -595,7 +595,7 @@ namespace Core
             return module;
         }
 
-        internal static ProgramModule FunctionTwo
+        internal static ProgramModule CollectFiles
         (
             ProgramModule module
         )
@@ -617,7 +617,7 @@ namespace Core
             return module;
         }
 
-        internal static ProgramModule FunctionThree
+        internal static ProgramModule SkipMetaDirectories
         (
             ProgramModule module
         )
@@ -637,7 +637,7 @@ namespace Core
             return module;
         }
 
-        internal static ProgramModule FunctionFour
+        internal static ProgramModule ProcessFiles
         (
             ProgramModule module
         )
