@@ -134,7 +134,7 @@ namespace Core
 
         internal static ArrayList ProgramArrayList = new ArrayList();
         internal static bool ProgramDebugPolicy = false;
-        internal static bool PorgramInfoPolicy = false;
+        internal static bool ProgramInfoPolicy = false;
 
         public Policy()
         {
@@ -176,22 +176,22 @@ namespace Core
         {
             Debug(position, text, debug);
 
-            int FourQuoteChar_Firstly = text.IndexOf(".", position);
-            if (FourQuoteChar_Firstly == -1)
+            int dotPosition = text.IndexOf(".", position);
+            if (dotPosition == -1)
                 return;
 
-            int FourQuoteChar_Secondly = text.IndexOf(",", FourQuoteChar_Firstly);
-            if (FourQuoteChar_Secondly == -1)
+            int commaPosition = text.IndexOf(",", dotPosition);
+            if (commaPosition == -1)
                 return;
 
-            int FiveQuoteChar_Secondly = text.IndexOf(".....", FourQuoteChar_Secondly);
-            if (FiveQuoteChar_Secondly == -1)
+            int fiveDotPosition = text.IndexOf(".....", commaPosition);
+            if (fiveDotPosition == -1)
                 return;
 
             // The header runs from the dot up to but excluding the comma; in the example it is
             // Substring(2, 6) = ".a b c".
-            int headerLength = FourQuoteChar_Secondly - FourQuoteChar_Firstly;
-            string header = text.Substring(FourQuoteChar_Firstly, headerLength);
+            int headerLength = commaPosition - dotPosition;
+            string header = text.Substring(dotPosition, headerLength);
 
             // An empty separator array makes Split break on whitespace, so ".a b c" becomes ".a",
             // "b", "c". Tokens past the third are dropped.
@@ -233,15 +233,15 @@ namespace Core
             }
 
             // A section is only accepted when the first header token keeps its leading dot.
-            if (!headerArgumentOneFirst.ToLower().StartsWith("."))
+            if (!headerArgumentOneFirst.StartsWith("."))
             {
                 return;
             }
 
             // The body starts just after the comma and ends before the five dots; in the example
             // it is " hello ", and trimming gives "hello".
-            int bodyContentPositionStart = FourQuoteChar_Secondly + 1;
-            int bodyContentPositionLength = FiveQuoteChar_Secondly - bodyContentPositionStart;
+            int bodyContentPositionStart = commaPosition + 1;
+            int bodyContentPositionLength = fiveDotPosition - bodyContentPositionStart;
 
             string bodyContentSubstring;
             bodyContentSubstring = text.Substring(bodyContentPositionStart, bodyContentPositionLength);
@@ -249,22 +249,22 @@ namespace Core
 
             // These checks restate the ordering the IndexOf calls above already guarantee once all
             // three were found.
-            bool instanceAttribute = true;
+            bool isOrdered = true;
 
-            instanceAttribute = instanceAttribute && !(FourQuoteChar_Firstly == -1);
-            instanceAttribute = instanceAttribute && !(FourQuoteChar_Secondly == -1);
-            instanceAttribute = instanceAttribute && !(FiveQuoteChar_Secondly == -1);
+            isOrdered = isOrdered && !(dotPosition == -1);
+            isOrdered = isOrdered && !(commaPosition == -1);
+            isOrdered = isOrdered && !(fiveDotPosition == -1);
 
-            instanceAttribute = instanceAttribute && FourQuoteChar_Firstly < FourQuoteChar_Secondly;
-            instanceAttribute = instanceAttribute && FourQuoteChar_Secondly < FiveQuoteChar_Secondly;
-            instanceAttribute = instanceAttribute && FourQuoteChar_Firstly < FiveQuoteChar_Secondly;
+            isOrdered = isOrdered && dotPosition < commaPosition;
+            isOrdered = isOrdered && commaPosition < fiveDotPosition;
+            isOrdered = isOrdered && dotPosition < fiveDotPosition;
 
-            if (instanceAttribute)
+            if (isOrdered)
             {
                 Result = new Form(
-                    FourQuoteChar_Firstly,
-                    FourQuoteChar_Secondly,
-                    FiveQuoteChar_Secondly,
+                    dotPosition,
+                    commaPosition,
+                    fiveDotPosition,
                     headerArgumentOneFirst,
                     headerArgumentTwoSecond,
                     headerArgumentThreeThird,
@@ -273,11 +273,11 @@ namespace Core
                 );
             }
 
-            if (instanceAttribute)
+            if (isOrdered)
             {
                 // Leaves position on the last of the five dots; the caller's loop increment then
                 // lands just past them. In the example this gives 16 - 1 + 5 = 20, then 21.
-                position = (FiveQuoteChar_Secondly - 1) + 5;
+                position = (fiveDotPosition - 1) + 5;
             }
         }
 
