@@ -110,7 +110,7 @@ namespace Core
                 return control;
             }
 
-            string currentExecutable = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string currentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 
             // Each file that has sections gets its own random folder next to the executable.
             // GetRandomFileName returns a name such as "abcdefgh.ijk". ChangeExtension then
@@ -118,15 +118,15 @@ namespace Core
             // "abcdefgh.esc1024f8".
             string directory = Path.GetRandomFileName();
             string metaName = "Meta";
-            string outputDirectory = Path.Combine(currentExecutable, directory);
-            string outputFilenameOne = Path.Combine(outputDirectory, directory);
+            string outputDirectory = Path.Combine(currentDirectory, directory);
+            string outputFilename = Path.Combine(outputDirectory, directory);
             // The file named Meta marks this folder as output. FindMetaDirectory looks for it,
             // so later runs skip the folder.
-            string outputFilenameTwo = Path.Combine(outputDirectory, metaName);
+            string outputMetaFilename = Path.Combine(outputDirectory, metaName);
 
-            string outputTextExtension = Path.ChangeExtension(outputFilenameOne, "txt");
-            string outputMetaExtension = Path.ChangeExtension(outputFilenameTwo, "txt");
-            string outputBinaryExtension = Path.ChangeExtension(outputFilenameOne, "esc1024f8");
+            string outputTextExtension = Path.ChangeExtension(outputFilename, "txt");
+            string outputMetaExtension = Path.ChangeExtension(outputMetaFilename, "txt");
+            string outputBinaryExtension = Path.ChangeExtension(outputFilename, "esc1024f8");
 
             if (!Directory.Exists(outputDirectory))
             {
